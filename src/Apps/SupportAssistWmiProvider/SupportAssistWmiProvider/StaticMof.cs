@@ -12,7 +12,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
     using Torritix.Services.SupportAssist.DomainModel;
     using Torritix.Services.SupportAssist.Persistence.Helpers;
     using Torritix.Services.SupportAssist.UtilityFiles;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using System.Collections.Generic;
 
     public class StaticMof : IStaticMof
@@ -128,7 +128,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                 string deviceName = DataAccess.GetDeviceDetails().Name.ToString();
                 List<CaseDetails> casesDetail = DataAccess.GetCaseInformationforWMI(); //gets the cases details
                 List<string> alertTokens = new List<string> { };
-                ObjectQuery objectQuery = new ObjectQuery(Constants.AlertInformationQuery);
+                ObjectQuery objectQuery = new ObjectQuery(Constants.CaseInformationQuery);
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(_scope, objectQuery);
 
                 //deletes the previous entry stored in the wmi
