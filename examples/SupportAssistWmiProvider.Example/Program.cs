@@ -55,22 +55,22 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider.Example
 
         public List<CaseDetails> GetCaseInformationforWMI() => new List<CaseDetails>
         {
-            new CaseDetails { CaseId = "CASE-1001", Title = "Hard drive failure", ServiceRequestType = EServiceRequestType.External, Status = "InProgress", CreatedOn = "2026-12-01T09:30:00" },
-            new CaseDetails { CaseId = "CASE-1002", Title = "Battery check", ServiceRequestType = EServiceRequestType.Internal, Status = "Submitted", CreatedOn = "2026-12-05T14:00:00" },
+            new CaseDetails { CaseId = "1001", Title = "Disk failure", ServiceRequestType = EServiceRequestType.External, Status = "InProgress", CreatedOn = "2026-12-01T09:30:00" },
+            new CaseDetails { CaseId = "1002", Title = "Battery check", ServiceRequestType = EServiceRequestType.Internal, Status = "Submitted", CreatedOn = "2026-12-05T14:00:00" },
         };
 
-        public List<Alert> GetAlertDetailsforWMICase(string caseId) => caseId == "CASE-1001" ? GetAlertInformationforWMI().GetRange(0, 2) : new List<Alert>();
+        public List<Alert> GetAlertDetailsforWMICase(string caseId) => caseId == "1001" ? GetAlertInformationforWMI().GetRange(0, 2) : new List<Alert>();
 
         public List<Alert> GetAlertInformationforWMI() => new List<Alert>
         {
-            new Alert { TrapId = 2001, EventId = 7, Message = "Hard drive predictive failure", TimeStamp = "2026-12-01T09:00:00" },
-            new Alert { TrapId = 2002, Message = "Hard drive SMART error", TimeStamp = "2026-12-01T09:05:00" },
-            new Alert { TrapId = 3001, EventId = 12, Message = "Battery health low", TimeStamp = "2026-12-05T13:45:00" },
+            new Alert { TrapId = 2001, EventId = 7, Message = "Disk predictive failure", TimeStamp = "2026-12-01T09:00:00" },
+            new Alert { TrapId = 2002, Message = "Disk SMART error", TimeStamp = "2026-12-01T09:05:00" },
+            new Alert { TrapId = 3001, EventId = 12, Message = "Battery low", TimeStamp = "2026-12-05T13:45:00" },
         };
 
         public string GetInstalledVersion() => "3.2.0.85";
 
-        public MyAccountToken GetTokens() => new MyAccountToken { RefereshToken = "example-refresh-token" };
+        public MyAccountToken GetTokens() => new MyAccountToken { RefereshToken = "token" };
 
         public Warranty GetWarranty() => new Warranty { Status = EWarrantyStatus.InWarranty, ExpiryDate = new DateTime(2028, 3, 31) };
     }

@@ -1,8 +1,10 @@
-// Stand-in for the System.Management client of WMI, the Windows host: only the members the provider, its example
-// and its tests call, doing the work on the repository of WmiRepository.cs.
+// Stand-in for WMI, the Windows host: the System.Management members that the provider, its example and its tests
+// call, working on a repository of namespaces, classes and instances kept as a JSON file a namespace in a folder,
+// which the mofcomp stand-in shares.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -12,77 +14,40 @@ namespace System.Management
     /// <summary>
     /// A WMI namespace to query, such as root\SupportAssist.
     /// </summary>
-    public class ManagementScope
-    {
-        public ManagementScope(string path)
-        {
-            Path = path;
-        }
-
-        public string Path { get; }
-    }
+    public record ManagementScope(string Path);
 
     /// <summary>
     /// A WQL query; SELECT * FROM Class is the one form read.
     /// </summary>
-    public class ObjectQuery
-    {
-        public ObjectQuery(string queryString)
-        {
-            QueryString = queryString;
-        }
+    public record ObjectQuery(string QueryString);
 
-        public string QueryString { get; }
-    }
+    public record ObjectGetOptions;
 
-    public class ObjectGetOptions
-    {
-    }
-
-    public class ManagementPath
-    {
-    }
+    public record ManagementPath;
 
     public record PropertyData(string Name, object Value);
 
-    public class ManagementObjectSearcher
+    public record ManagementObjectSearcher(ManagementScope Scope, ObjectQuery Query)
     {
-        private readonly ManagementScope _scope;
-        private readonly ObjectQuery _query;
-
-        public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
-        {
-            _scope = scope;
-            _query = query;
-        }
-
         /// <summary>
         /// The instances of the queried class in the scope's namespace.
         /// </summary>
         public ManagementObjectCollection Get()
         {
-            Match match = Regex.Match(_query.QueryString, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(Query.QueryString, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             if (!match.Success)
-                throw new InvalidOperationException("Invalid query " + _query.QueryString);
+                throw new InvalidOperationException("Invalid query " + Query.QueryString);
             string className = match.Groups[1].Value;
-            WmiNamespace data = WmiRepository.Load(_scope.Path);
-            return new ManagementObjectCollection(data.InstancesOf(className)
-                .Select(values => new ManagementObject(_scope.Path, className, data.Class(className), values)).ToList());
+            WmiNamespace data = WmiRepository.Load(Scope.Path);
+            return new ManagementObjectCollection(data.InstancesOf(className).Select(values => new ManagementObject(Scope.Path, className, data.Class(className), values)).ToList());
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public record ManagementObjectCollection(List<ManagementObject> Objects) : IEnumerable, IDisposable
     {
-        private readonly List<ManagementObject> _objects;
+        public int Count => Objects.Count;
 
-        internal ManagementObjectCollection(List<ManagementObject> objects)
-        {
-            _objects = objects;
-        }
-
-        public int Count => _objects.Count;
-
-        public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+        public IEnumerator GetEnumerator() => Objects.GetEnumerator();
 
         public void Dispose()
         {
@@ -92,24 +57,15 @@ namespace System.Management
     /// <summary>
     /// A WMI class, to create instances of.
     /// </summary>
-    public class ManagementClass
+    public record ManagementClass(string Scope, string Path, ObjectGetOptions Options)
     {
-        private readonly string _scope;
-        private readonly string _className;
-
-        public ManagementClass(string scope, string path, ObjectGetOptions options)
-        {
-            _scope = scope;
-            _className = path;
-        }
-
         /// <summary>
         /// A new instance with every property null; throws when the namespace or the class is not defined.
         /// </summary>
         public ManagementObject CreateInstance()
         {
-            Dictionary<string, WmiProperty> properties = WmiRepository.Load(_scope).Class(_className);
-            return new ManagementObject(_scope, _className, properties, properties.Keys.ToDictionary(name => name, name => JsonSerializer.SerializeToElement<object>(null)));
+            Dictionary<string, WmiProperty> properties = WmiRepository.Load(Scope).Class(Path);
+            return new ManagementObject(Scope, Path, properties, properties.Keys.ToDictionary(name => name, name => JsonSerializer.SerializeToElement<object>(null)));
         }
     }
 
@@ -170,24 +126,13 @@ namespace System.Management
             WmiRepository.Save(_scope, data);
         }
 
-        private static object FromJson(JsonElement value, string type)
+        private static object FromJson(JsonElement value, string type) => value.ValueKind == JsonValueKind.Null ? null : type switch
         {
-            if (value.ValueKind == JsonValueKind.Null)
-                return null;
-            switch (type)
-            {
-                case "boolean":
-                    return value.GetBoolean();
-                case "uint32":
-                    return value.GetUInt32();
-                case "sint32":
-                    return value.GetInt32();
-                case "string[]":
-                    return value.Deserialize<string[]>();
-                default:
-                    return value.GetString();
-            }
-        }
+            "boolean" => value.GetBoolean(),
+            "uint32" => value.GetUInt32(),
+            "string[]" => value.Deserialize<string[]>(),
+            _ => value.GetString(),
+        };
     }
 
     public static class ManagementDateTimeConverter
@@ -200,6 +145,59 @@ namespace System.Management
             DateTime local = date.Kind == DateTimeKind.Utc ? date.ToLocalTime() : date;
             int offset = (int)TimeZoneInfo.Local.GetUtcOffset(local).TotalMinutes;
             return local.ToString("yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture) + (offset < 0 ? "-" : "+") + Math.Abs(offset).ToString("000", CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>
+    /// A property of a WMI class: its CIM type (boolean, uint32, string, datetime, string[]) and whether it is a key.
+    /// </summary>
+    public record WmiProperty(string Type, bool Key);
+
+    /// <summary>
+    /// A WMI namespace: its classes and the instances of each.
+    /// </summary>
+    public class WmiNamespace
+    {
+        public Dictionary<string, Dictionary<string, WmiProperty>> Classes { get; set; } = new();
+
+        public Dictionary<string, List<Dictionary<string, JsonElement>>> Instances { get; set; } = new();
+
+        public Dictionary<string, WmiProperty> Class(string className)
+        {
+            return Classes.TryGetValue(className, out var properties) ? properties : throw new InvalidOperationException("Invalid class " + className);
+        }
+
+        public List<Dictionary<string, JsonElement>> InstancesOf(string className)
+        {
+            Class(className);
+            return Instances.TryGetValue(className, out var instances) ? instances : Instances[className] = new();
+        }
+    }
+
+    public static class WmiRepository
+    {
+        public static string Folder => Environment.GetEnvironmentVariable("WMI_REPOSITORY") ?? Path.Combine(Path.GetTempPath(), "wmi-repository");
+
+        /// <summary>
+        /// Reads a namespace (\\.\root\x and root\x are one); an undefined one throws, unless create is set.
+        /// </summary>
+        public static WmiNamespace Load(string path, bool create = false)
+        {
+            string file = FileOf(path);
+            if (File.Exists(file))
+                return JsonSerializer.Deserialize<WmiNamespace>(File.ReadAllText(file));
+            return create ? new WmiNamespace() : throw new InvalidOperationException("Invalid namespace " + path);
+        }
+
+        public static void Save(string path, WmiNamespace data)
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(FileOf(path), JsonSerializer.Serialize(data));
+        }
+
+        private static string FileOf(string path)
+        {
+            return Path.Combine(Folder, Regex.Replace(path, @"^\\\\[^\\]*\\", "").ToLowerInvariant().Replace('\\', '.') + ".json");
         }
     }
 }

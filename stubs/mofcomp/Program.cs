@@ -15,7 +15,7 @@ namespace MofCompiler
             + @"|instance\s+of\s+__Namespace\s*\{\s*Name\s*=\s*""(?<instance>\w+)""\s*;\s*\}\s*;"
             + @"|class\s+(?<class>\w+)\s*\{(?<properties>[^}]*)\}\s*;)");
 
-        private static readonly Regex _property = new Regex(@"\G\s*(?:\[(?<qualifiers>[^\]]*)\]\s*)?(?<type>boolean|uint32|sint32|string|datetime)\s+(?<name>\w+)\s*(?<array>\[\])?\s*;");
+        private static readonly Regex _property = new Regex(@"\G\s*(?<key>\[key\]\s*)?(?<type>boolean|uint32|string|datetime)\s+(?<name>\w+)\s*(?<array>\[\])?\s*;");
 
         public static int Main(string[] args)
         {
@@ -44,7 +44,7 @@ namespace MofCompiler
                     }
                 }
 
-                Fail(text, end);
+                CheckRead(text, end);
                 Console.WriteLine("mofcomp: " + args[0] + " compiled.");
                 return 0;
             }
@@ -62,18 +62,17 @@ namespace MofCompiler
             for (Match property = _property.Match(text); property.Success; property = property.NextMatch())
             {
                 end = property.Index + property.Length;
-                bool key = Regex.IsMatch(property.Groups["qualifiers"].Value, @"\bkey\b", RegexOptions.IgnoreCase);
-                properties[property.Groups["name"].Value] = new WmiProperty(property.Groups["type"].Value + property.Groups["array"].Value, key);
+                properties[property.Groups["name"].Value] = new WmiProperty(property.Groups["type"].Value + property.Groups["array"].Value, property.Groups["key"].Success);
             }
 
-            Fail(text, end);
+            CheckRead(text, end);
             return properties;
         }
 
         /// <summary>
         /// Throws when text is left after the last declaration read.
         /// </summary>
-        private static void Fail(string text, int end)
+        private static void CheckRead(string text, int end)
         {
             if (!string.IsNullOrWhiteSpace(text.Substring(end)))
                 throw new FormatException("can't read: " + text.Substring(end).Trim());
