@@ -39,7 +39,8 @@ namespace System.Management
                 throw new InvalidOperationException("Invalid query " + Query.QueryString);
             string className = match.Groups[1].Value;
             WmiNamespace data = WmiRepository.Load(Scope.Path);
-            return new ManagementObjectCollection(data.InstancesOf(className).Select(values => new ManagementObject(Scope.Path, className, data.Class(className), values)).ToList());
+            Dictionary<string, WmiProperty> properties = data.Class(className);
+            return new ManagementObjectCollection(data.InstancesOf(className).Select(values => new ManagementObject(Scope.Path, className, properties, values)).ToList());
         }
     }
 
