@@ -23,6 +23,7 @@ namespace MofCompiler
             {
                 string text = Regex.Replace(File.ReadAllText(args[0]), @"//[^\n]*|/\*.*?\*/", "", RegexOptions.Singleline);
                 string scope = "root";
+                var namespaces = new Dictionary<string, WmiNamespace>(StringComparer.OrdinalIgnoreCase);
                 int end = 0;
                 for (Match declaration = _declaration.Match(text); declaration.Success; declaration = declaration.NextMatch())
                 {
@@ -34,17 +35,19 @@ namespace MofCompiler
                     else if (declaration.Groups["instance"].Success)
                     {
                         string path = scope + "\\" + declaration.Groups["instance"].Value;
-                        WmiRepository.Save(path, WmiRepository.Load(path, true));
+                        namespaces[path] = namespaces.GetValueOrDefault(path) ?? WmiRepository.Load(path, true);
                     }
                     else
                     {
-                        WmiNamespace data = WmiRepository.Load(scope);
+                        WmiNamespace data = namespaces[scope] = namespaces.GetValueOrDefault(scope) ?? WmiRepository.Load(scope);
                         data.Classes[declaration.Groups["class"].Value] = ReadProperties(declaration.Groups["properties"].Value);
-                        WmiRepository.Save(scope, data);
                     }
                 }
 
+                // nothing is stored unless the whole file is read
                 CheckRead(text, end);
+                foreach (KeyValuePair<string, WmiNamespace> item in namespaces)
+                    WmiRepository.Save(item.Key, item.Value);
                 Console.WriteLine("mofcomp: " + args[0] + " compiled.");
                 return 0;
             }
