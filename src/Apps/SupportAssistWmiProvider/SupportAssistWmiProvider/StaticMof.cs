@@ -66,8 +66,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
 
                 if (!string.IsNullOrEmpty(serviceNotStartedTimeStamp))
                 {
-                    DateTime dt = ExtensionUtility.ConvertToSystemDateTimeFromUnixTimeStamp(Convert.ToInt64(serviceNotStartedTimeStamp));
-                    lastRegistrationTimestamp = dt;
+                    lastRegistrationTimestamp = ExtensionUtility.ConvertToSystemDateTimeFromUnixTimeStamp(Convert.ToInt64(serviceNotStartedTimeStamp));
                 }
 
                 ObjectQuery objectQuery = new ObjectQuery(Constants.DeviceRegistrationQuery);
@@ -84,13 +83,13 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                             if (string.IsNullOrEmpty(serviceTagRegistered))
                             {
                                 managementObject[Constants.RegistrationStatus] = false;
-                                ManagementPath managementPath2 = managementObject.Put();
+                                managementObject.Put();
                             }
                             else
                             {
                                 managementObject[Constants.RegistrationStatus] = true;
                                 managementObject[Constants.LastRegistrationTimestamp] = ManagementDateTimeConverter.ToDmtfDateTime(lastRegistrationTimestamp);
-                                ManagementPath managementPath = managementObject.Put();
+                                managementObject.Put();
                             }
                         }
                     }
@@ -105,7 +104,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                         deviceRegistration[Constants.WMIWorkstation] = deviceID;
                         deviceRegistration[Constants.RegistrationStatus] = !string.IsNullOrEmpty(serviceTagRegistered);
                         deviceRegistration[Constants.LastRegistrationTimestamp] = ManagementDateTimeConverter.ToDmtfDateTime(lastRegistrationTimestamp);
-                        ManagementPath managementPath1 = deviceRegistration.Put();
+                        deviceRegistration.Put();
                     }
                 }
             }
@@ -172,7 +171,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                             managementObject[Constants.WMICaseAlerts] = null;
                         }
 
-                        ManagementPath managementPath = managementObject.Put();
+                        managementObject.Put();
                     }
                 }
             }
@@ -242,8 +241,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                 bool isAccountSyncComplete = false;
                 if (myAccountToken != null && !string.IsNullOrEmpty(myAccountToken.RefereshToken))
                     isAccountSyncComplete = true;
-                int warrantyStatusId = 0;
-                warrantyStatusId = ConvertWarrantyStatusType(DataAccess.GetWarranty().Status);
+                int warrantyStatusId = ConvertWarrantyStatusType(DataAccess.GetWarranty().Status);
                 DateTime expDate = DataAccess.GetWarranty().ExpiryDate;
                 var warrantyExpiration = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now);
                 if (expDate != DateTime.MinValue)
@@ -265,7 +263,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                             managementObject[Constants.WarrantyExpiration] = warrantyExpiration;
                             managementObject[Constants.InstalledVersion] = installedVersion.ToString();
 
-                            ManagementPath managementPath2 = managementObject.Put();
+                            managementObject.Put();
                         }
                     }
                 }
@@ -282,7 +280,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                         deviceRegistration[Constants.WarrantyExpiration] = warrantyExpiration;
                         deviceRegistration[Constants.InstalledVersion] = installedVersion.ToString();
 
-                        ManagementPath managementPath1 = deviceRegistration.Put();
+                        deviceRegistration.Put();
                     }
                 }
             }
