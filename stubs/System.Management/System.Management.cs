@@ -23,8 +23,6 @@ namespace System.Management
 
     public record ObjectGetOptions;
 
-    public record ManagementPath;
-
     public record PropertyData(string Name, object Value);
 
     public record ManagementObjectSearcher(ManagementScope Scope, ObjectQuery Query)
@@ -104,10 +102,9 @@ namespace System.Management
 
         public IEnumerable<PropertyData> Properties => _properties.Keys.Select(name => new PropertyData(name, this[name]));
 
-        public ManagementPath Put()
+        public void Put()
         {
             Store(instances => instances.Add(new Dictionary<string, JsonElement>(_values)));
-            return new ManagementPath();
         }
 
         public void Delete()
