@@ -27,7 +27,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider.Example
             staticMof.AlertInformation();
             staticMof.CaseInformation();
 
-            foreach (string className in new[] { Constants.DeviceRegistration, Constants.PluginInformation, Constants.CaseInformationTable, Constants.AlertInformationTable })
+            foreach (string className in new[] { Constants.DeviceRegistration, Constants.SystemInformationTable, Constants.CaseInformationTable, Constants.AlertInformationTable })
             {
                 var searcher = new ManagementObjectSearcher(new ManagementScope(Constants.WmiScope), new ObjectQuery("SELECT * FROM " + className));
                 foreach (ManagementObject instance in searcher.Get())

@@ -65,12 +65,12 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider.Tests
             _data.Token = new MyAccountToken { RefereshToken = "token" };
             _data.Warranty = new Warranty { Status = EWarrantyStatus.InWarranty, ExpiryDate = new DateTime(2028, 3, 31) };
             _staticMof.SystemInformation();
-            Assert.Equal(new[] { new object[] { "PC-1", true, 1u, Dmtf(new DateTime(2028, 3, 31)), "3.2" } }, Values(PluginInformation));
+            Assert.Equal(new[] { new object[] { "PC-1", true, 1u, Dmtf(new DateTime(2028, 3, 31)), "3.2" } }, Values(SystemInformationTable));
 
             _data.Token = new MyAccountToken();
             _data.Warranty = new Warranty { Status = EWarrantyStatus.DeviceNotFound };
             _staticMof.SystemInformation();
-            object[] system = Assert.Single(Values(PluginInformation));
+            object[] system = Assert.Single(Values(SystemInformationTable));
             Assert.Equal(new object[] { false, 13u }, system[1..3]);
             Assert.StartsWith(Dmtf(DateTime.Now)[..8], (string)system[3]);
         }
@@ -191,7 +191,7 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider.Tests
 
         private static int[] Counts()
         {
-            return new[] { DeviceRegistration, PluginInformation, AlertInformationTable, CaseInformationTable }.Select(name => Values(name).Length).ToArray();
+            return new[] { DeviceRegistration, SystemInformationTable, AlertInformationTable, CaseInformationTable }.Select(name => Values(name).Length).ToArray();
         }
 
         private static string Dmtf(DateTime date) => ManagementDateTimeConverter.ToDmtfDateTime(date);

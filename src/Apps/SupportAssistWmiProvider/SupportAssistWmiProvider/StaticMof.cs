@@ -141,18 +141,18 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
 
                 ManagementClass managementClass = new ManagementClass(Constants.WmiScope, Constants.CaseInformationTable, null);
                 ManagementObject managementObject = managementClass.CreateInstance();
-                foreach (CaseDetails caseList in casesDetail)
+                foreach (CaseDetails caseDetails in casesDetail)
                 {
                     alertTokens.Clear();
                     if (managementObject != null)
                     {
                         managementObject[Constants.WMIWorkstation] = deviceName;
-                        managementObject[Constants.WMICaseID] = caseList.CaseId;
-                        managementObject[Constants.WMICaseTitle] = caseList.Title;
-                        managementObject[Constants.WMICaseSRtype] = ConvertServiceRequestType(caseList.ServiceRequestType);
-                        managementObject[Constants.WMICaseStatus] = ConvertCaseStatus(caseList.Status);
-                        managementObject[Constants.WMICaseCreatedOn] = ManagementDateTimeConverter.ToDmtfDateTime(Convert.ToDateTime(caseList.CreatedOn));
-                        List<Alert> alertList = DataAccess.GetAlertDetailsforWMICase(caseList.CaseId);
+                        managementObject[Constants.WMICaseID] = caseDetails.CaseId;
+                        managementObject[Constants.WMICaseTitle] = caseDetails.Title;
+                        managementObject[Constants.WMICaseSRtype] = ConvertServiceRequestType(caseDetails.ServiceRequestType);
+                        managementObject[Constants.WMICaseStatus] = ConvertCaseStatus(caseDetails.Status);
+                        managementObject[Constants.WMICaseCreatedOn] = ManagementDateTimeConverter.ToDmtfDateTime(Convert.ToDateTime(caseDetails.CreatedOn));
+                        List<Alert> alertList = DataAccess.GetAlertDetailsforWMICase(caseDetails.CaseId);
                         if (alertList.Count != 0)
                         {
                             foreach (Alert alert in alertList)
@@ -206,15 +206,15 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
 
                 ManagementClass managementClass = new ManagementClass(Constants.WmiScope, Constants.AlertInformationTable, null);
                 ManagementObject managementObject = managementClass.CreateInstance();
-                foreach (Alert alertList in alertsDetail)
+                foreach (Alert alert in alertsDetail)
                 {
                     if (managementObject != null)
                     {
                         managementObject[Constants.WMIWorkstation] = deviceName;
-                        managementObject[Constants.WMIAlertID] = alertList.TrapId;
-                        managementObject[Constants.WMIEventID] = alertList.EventId;
-                        managementObject[Constants.WMIAlertMessage] = alertList.Message;
-                        managementObject[Constants.WMIAlertTime] = ManagementDateTimeConverter.ToDmtfDateTime(Convert.ToDateTime(alertList.TimeStamp));
+                        managementObject[Constants.WMIAlertID] = alert.TrapId;
+                        managementObject[Constants.WMIEventID] = alert.EventId;
+                        managementObject[Constants.WMIAlertMessage] = alert.Message;
+                        managementObject[Constants.WMIAlertTime] = ManagementDateTimeConverter.ToDmtfDateTime(Convert.ToDateTime(alert.TimeStamp));
                         managementObject.Put();
                     }
                 }
@@ -270,17 +270,17 @@ namespace Torritix.Services.SupportAssist.SupportAssistWmiProvider
                 else
                 {
                     //try to create instance if system information does not exist
-                    ManagementClass managementClass = new ManagementClass(Constants.WmiScope, Constants.PluginInformation, null);
-                    ManagementObject deviceRegistration = managementClass.CreateInstance();
-                    if (deviceRegistration != null)
+                    ManagementClass managementClass = new ManagementClass(Constants.WmiScope, Constants.SystemInformationTable, null);
+                    ManagementObject systemInformation = managementClass.CreateInstance();
+                    if (systemInformation != null)
                     {
-                        deviceRegistration[Constants.WMISystemWorkstation] = deviceID;
-                        deviceRegistration[Constants.AccountSyncComplete] = isAccountSyncComplete;
-                        deviceRegistration[Constants.WarrantyStatus] = warrantyStatusId;
-                        deviceRegistration[Constants.WarrantyExpiration] = warrantyExpiration;
-                        deviceRegistration[Constants.InstalledVersion] = installedVersion.ToString();
+                        systemInformation[Constants.WMISystemWorkstation] = deviceID;
+                        systemInformation[Constants.AccountSyncComplete] = isAccountSyncComplete;
+                        systemInformation[Constants.WarrantyStatus] = warrantyStatusId;
+                        systemInformation[Constants.WarrantyExpiration] = warrantyExpiration;
+                        systemInformation[Constants.InstalledVersion] = installedVersion.ToString();
 
-                        deviceRegistration.Put();
+                        systemInformation.Put();
                     }
                 }
             }

@@ -9,11 +9,11 @@ namespace Torritix.Services.SupportAssist.UtilityFiles
 
         public const string WmiScope = "root\\SupportAssist";
         public const string DeviceRegistration = "DeviceRegistration";
-        public const string PluginInformation = "SystemInformation";
+        public const string SystemInformationTable = "SystemInformation";
         public const string CaseInformationTable = "CaseInformation";
         public const string AlertInformationTable = "AlertInformation";
         public const string DeviceRegistrationQuery = "SELECT * FROM " + DeviceRegistration;
-        public const string SystemInformationQuery = "SELECT * FROM " + PluginInformation;
+        public const string SystemInformationQuery = "SELECT * FROM " + SystemInformationTable;
         public const string CaseInformationQuery = "SELECT * FROM " + CaseInformationTable;
         public const string WMIAlertInformationQuery = "SELECT * FROM " + AlertInformationTable;
         public const string WMIWorkstation = "Workstation";
